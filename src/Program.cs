@@ -1089,7 +1089,7 @@ namespace BotWhatsApp
                     DirectoryInfo dir = new DirectoryInfo(PastaTemporaria);
                     FileInfo[] files = dir.GetFiles();
 
-                    string dir1 = PastaTemporaria + files[0];
+                    string dir1 = PastaTemporaria + files[0].Name;
                     //Salvando imagem em bytes
                     FileStream stream = new FileStream(dir1, FileMode.Open);
                     byte[] bytes = new byte[stream.Length];
