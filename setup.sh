@@ -38,9 +38,10 @@ certutil -L -d "$NSS" -n botwhatsapp-stubs >/dev/null 2>&1 || certutil -A -d "$N
 if ! (exec 3<>/dev/tcp/127.0.0.1/8008) 2>/dev/null; then
   nohup python3 stubs/whatsapp/server.py "$CERT" "$CHAVE" >/tmp/botwhatsapp-stubs.log 2>&1 &
 fi
-if [ ! -e /tmp/.X11-unix/X99 ]; then
+if ! pgrep -f "Xvfb :99" >/dev/null; then
+  rm -f /tmp/.X99-lock /tmp/.X11-unix/X99
   nohup Xvfb :99 -screen 0 1366x768x24 >/tmp/botwhatsapp-xvfb.log 2>&1 &
   sleep 1
-  DISPLAY=:99 nohup openbox >/tmp/botwhatsapp-openbox.log 2>&1 &
 fi
+pgrep -x openbox >/dev/null || DISPLAY=:99 nohup openbox >/tmp/botwhatsapp-openbox.log 2>&1 &
 for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/8008) 2>/dev/null && break; sleep 0.2; done
