@@ -25,6 +25,7 @@ namespace BotWhatsApp
         static readonly CultureInfo ptBR = new CultureInfo("pt-BR");
         static string enter => Program.enter;
 
+        // AtualizarVersao compara att.ini com a versão instalada antes que Main chame AtualizaVersaoChrome
         static Funcoes()
         {
             AtualizaVersaoChrome();
@@ -366,12 +367,11 @@ namespace BotWhatsApp
         {
             int pedido = PedidoAberto(cel, false);
             DataTable dt = ExecSQL("select first 1 i.CODIGO, p.DESCRICAO, p.ESTOQUE from PEDIDOS_ITENS i join PRODUTOS p on p.CODIGO = i.PRODUTO where i.PEDIDO = @p0 order by i.CODIGO desc", pedido);
-            int quantidade;
-            if (dt.Rows.Count == 0 || !(msg == "SIM" || (Isnumber(msg) && int.TryParse(msg, out quantidade) && quantidade > 0)))
+            int quantidade = msg == "SIM" ? 1 : (Isnumber(msg) && int.TryParse(msg, out int q) ? q : 0);
+            if (dt.Rows.Count == 0 || quantidade < 1)
             {
                 return "";
             }
-            quantidade = msg == "SIM" ? 1 : int.Parse(msg);
             if (quantidade > Convert.ToInt32(dt.Rows[0][2]))
             {
                 return "Não há " + quantidade + " unidades de " + dt.Rows[0][1] + " em estoque, temos " + dt.Rows[0][2] + ". Digite outra quantidade ou *Sim* para 1 unidade.";
@@ -395,8 +395,14 @@ namespace BotWhatsApp
                 return "";
             }
             DataRow r = dt.Rows[0];
-            if (r[0] == DBNull.Value) return "Inserir forma de pagamento:";
-            if (r[0].ToString() == "DINHEIRO" && r[1] == DBNull.Value) return "Inserir Troco: para quanto? (digite 0 se não precisar)";
+            if (r[0] == DBNull.Value)
+            {
+                return "Inserir forma de pagamento:";
+            }
+            if (r[0].ToString() == "DINHEIRO" && r[1] == DBNull.Value)
+            {
+                return "Inserir Troco: para quanto? (digite 0 se não precisar)";
+            }
             if (r[2] == DBNull.Value && r[3] != DBNull.Value)
             {
                 return "Os dados do Endereço estão corretos?" + enter + r[3] + ", " + r[14] + " - " + r[15] + " - " + r[16] + "/" + r[17] + " - CEP " + r[18]
@@ -405,10 +411,19 @@ namespace BotWhatsApp
             string[] etapas = { "Inserir CEP:", "Inserir Rua:", "Inserir Numero da casa/Prédio:", "Inserir Bairro:", "Inserir Cidade:", "Inserir UF:", "Inserir Complemento:", "Inserir Observações:" };
             for (int i = 0; i < etapas.Length; i++)
             {
-                if (r[4 + i] == DBNull.Value) return etapas[i];
+                if (r[4 + i] == DBNull.Value)
+                {
+                    return etapas[i];
+                }
             }
-            if (r[12].ToString() == "" || r[12].ToString().StartsWith("CLIENTE - ")) return "Inserir seu nome:";
-            if (r[13].ToString() == "") return "Insira seu CPF (somente números):";
+            if (r[12].ToString() == "" || r[12].ToString().StartsWith("CLIENTE - "))
+            {
+                return "Inserir seu nome:";
+            }
+            if (r[13].ToString() == "")
+            {
+                return "Insira seu CPF (somente números):";
+            }
             return "ok";
         }
 
@@ -509,6 +524,7 @@ namespace BotWhatsApp
             {
                 return "";
             }
+            // O pedido fechado encerra o estado "ped.finalizando" da conversa
             InsereMensagemRecebida(cel, "", "", "ID", false, "", "");
             return "Pedido nº " + pedido + enter + ResumoPedido(pedido)
                 + "Pagamento: " + r[0] + (r[0].ToString() == "DINHEIRO" && Convert.ToDecimal(r[1]) > 0 ? " (troco para " + Moeda(r[1]) + ")" : "") + enter

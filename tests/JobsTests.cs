@@ -146,7 +146,7 @@ public class JobsTests
         Assert.StartsWith("*Pedido Finalizado!*", fim);
         Assert.Contains("*Total do Pedido: R$ 17,00*\nPagamento: DINHEIRO (troco para R$ 50,00)\nEntrega: AV PAULISTA, 1000 - BELA VISTA - SAO PAULO/SP", fim);
         Assert.Equal("FINALIZADO", Banco.Valor("select STATUS from PEDIDOS where CLIENTE = (select CODIGO from CLIENTES where CELULAR = '(11)98888-0008')"));
-        Assert.Matches("^Boa (dia|tarde|noite) MARIA" + Menu, bot.Dizer(n, "oi").Replace("Bom dia", "Boa dia"));
+        Assert.Matches("^(Bom dia|Boa tarde|Boa noite) MARIA" + Menu, bot.Dizer(n, "oi"));
     }
 
     [Fact]
