@@ -490,6 +490,10 @@ namespace BotWhatsApp
                                                 Funcoes.InsereFormaPG(cliNumero, "CRÉDITO");
                                                 VerificaOperacaoPedido(cliNumero, etapas);
                                             }
+                                            else
+                                            {
+                                                VerificaOperacaoPedido(cliNumero, etapas);
+                                            }
                                         }
                                         else if (etapas.Contains("Inserir Troco"))
                                         {
@@ -772,11 +776,12 @@ namespace BotWhatsApp
                 {
                     try
                     {
+                        driver1.Quit();
                         IniciarNavegador(url);
                     }
                     catch 
                     {
-                        AbrirLink(url);
+                        throw;
                     }
                 }
             }
@@ -1027,7 +1032,7 @@ namespace BotWhatsApp
                 IWebElement NumCampo = cliCampo.FindElement(By.CssSelector("span." + CN_numerodocampo));
                 NumCampo.Click();
                 IWebElement fotoCli = driver1.FindElement(By.CssSelector("div." + CN_clifoto));
-                string srcimg = fotoCli.FindElement(By.XPath("//img")).GetAttribute("src");
+                string srcimg = fotoCli.FindElement(By.XPath(".//img")).GetAttribute("src");
                 srcimg = srcimg.Replace("https://web.whatsapp.com/pp?e=", "");
                 srcimg = HttpUtility.UrlDecode(srcimg);
                 WebClient wb = new WebClient();
@@ -1045,6 +1050,8 @@ namespace BotWhatsApp
                 //Salvando Miniatura
                 Bitmap newImage = FixedSize(ImagemAnexada, 100, 100);
                 newImage.Save(diretorio.Replace(".png", "x100.png"), ImageFormat.Png);
+                newImage.Dispose();
+                ImagemAnexada.Dispose();
             }
 
             void VerificarBloco()

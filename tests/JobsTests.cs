@@ -134,6 +134,7 @@ public class JobsTests
         string n = "5511988880008";
         Conversa(n, "1", "feijao", "sim", "2");
         Assert.Contains("*1 - DINHEIRO*\n*2 - CARTÃO*\n*3 - CRÉDITO*", bot.Dizer(n, "2"));
+        Assert.Equal("*Opção Inválida!* \nInserir forma de pagamento:", bot.Dizer(n, "5"));
         Assert.StartsWith("Inserir Troco", bot.Dizer(n, "1"));
         Assert.StartsWith("*Opção Inválida!* \nInserir Troco", bot.Dizer(n, "dez reais"));
         foreach (var (resposta, pergunta) in new[] { ("50", "Inserir CEP:"), ("01310-100", "Inserir Rua:"), ("Av Paulista", "Inserir Numero da casa/Prédio:"),
@@ -243,6 +244,10 @@ public class JobsTests
         }
         Assert.Equal("@ANEXORECEBIDO", Banco.Valor($"select first 1 MENSAGEM from WPP_REGISTRO where ID_WPP = '{id}'"));
         Assert.Empty(Directory.GetFiles(bot.Pasta + "/DIRFOTOS/temp"));
+        using (var foto = new Bitmap(bot.Pasta + "/DIRFOTOS/11988880017.png"))
+        {
+            Assert.Equal(64, foto.Width);
+        }
     }
 
     [Fact]
