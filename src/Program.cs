@@ -10,7 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
-using Mono.Web;
+using System.Web;
 
 namespace BotWhatsApp
 {
