@@ -17,7 +17,7 @@ namespace BotWhatsApp
     class Program
     {
 
-        public static string enter = Convert.ToChar(57352) + "" + Convert.ToChar(57351) + "" + Convert.ToChar(57352);
+        public static string enter = Keys.Shift + Keys.Enter + Keys.Shift;
         public static string mensagemProduto = "Informe o nome do produto ou código, caso o tenha:";
         public static string mensagemCPF = "Informe o seu CPF:";
         public static string MensagemPedAndamento = "Digite: {0}*1 - Pesquisar outro item*{0}*2 - Finalizar o Pedido*{0}*3 - Cancelar o Pedido*";
