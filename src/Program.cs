@@ -141,10 +141,10 @@ namespace BotWhatsApp
                 Funcoes.AtualizaVersaoChrome();
                 var parser = new FileIniDataParser();
                 IniParser.Model.IniData IniParam = parser.ReadFile("bot-config.ini");
-                tempoSendKeys = int.Parse(IniParam["CONFIG"]["tempoSendKeys"]) * 1000; ;
+                tempoSendKeys = int.Parse(IniParam["CONFIG"]["tempoSendKeys"]) * 1000;
                 tempoWaitQRCode = int.Parse(IniParam["CONFIG"]["tempoWaitQRCode"]) * 1000;
                 tempoFindChatBox = int.Parse(IniParam["CONFIG"]["tempoFindChatBox"]) * 1000;
-                tempoAncoraClick = int.Parse(IniParam["CONFIG"]["tempoAncoraClick"]) * 1000; ;
+                tempoAncoraClick = int.Parse(IniParam["CONFIG"]["tempoAncoraClick"]) * 1000;
                 tempoMsgNotRead = int.Parse(IniParam["CONFIG"]["tempoMsgNotRead"]) * 1000;
                 tempoCiclo = int.Parse(IniParam["CONFIG"]["tempoCiclo"]) * 1000;
                 PastaTemporaria = IniParam["CONFIG"]["PastaTemporaria"];
@@ -674,7 +674,7 @@ namespace BotWhatsApp
                                                 Funcoes.RetornaExcexao("Houve um erro ao buscar o cliente:" + e.ToString());
                                             }
 
-                                            hora = Convert.ToInt32(DateTime.Now.ToString("HH"));
+                                            hora = DateTime.Now.Hour;
 
                                             if (hora >= 3 && hora < 13)
                                             {
@@ -1041,7 +1041,7 @@ namespace BotWhatsApp
                 //Salvando imagem em bytes
                 FileStream stream = new FileStream(diretorio, FileMode.Open);
                 byte[] bytes = new byte[stream.Length];
-                stream.Read(bytes, 0, int.Parse(stream.Length.ToString()));
+                stream.Read(bytes, 0, (int)stream.Length);
                 stream.Close();
                 stream.Dispose();
                 MemoryStream ms = new MemoryStream(bytes);
@@ -1100,7 +1100,7 @@ namespace BotWhatsApp
                     //Salvando imagem em bytes
                     FileStream stream = new FileStream(dir1, FileMode.Open);
                     byte[] bytes = new byte[stream.Length];
-                    stream.Read(bytes, 0, int.Parse(stream.Length.ToString()));
+                    stream.Read(bytes, 0, (int)stream.Length);
                     stream.Close();
                     stream.Dispose();
                     MemoryStream ms = new MemoryStream(bytes);
