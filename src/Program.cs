@@ -196,7 +196,7 @@ namespace BotWhatsApp
             string cliMensagem = "";
             string identificador = ""; //-- verificar se a pergunta foi enviada pelo numero de telefone do cliente
             string ultimoIdentificador = "";
-            string funcao;
+            string saudacao;
             bool capValidaPedidosAberto; // -- Para verificar se o numero do cliente ja existe na tabela de pedidos em aberto
             DataTable dt = null;
             int hora;
@@ -678,28 +678,28 @@ namespace BotWhatsApp
 
                                             if (hora >= 3 && hora < 13)
                                             {
-                                                funcao = "Bom dia";
+                                                saudacao = "Bom dia";
                                             }
                                             else if (hora >= 13 && hora < 19)
                                             {
-                                                funcao = "Boa tarde";
+                                                saudacao = "Boa tarde";
                                             }
                                             else
                                             {
-                                                funcao = "Boa noite";
+                                                saudacao = "Boa noite";
                                             }
 
                                             if (dt.Rows.Count < 1)
                                             {
                                                 Funcoes.InsereMensagemRecebida(cliNumero, "", cliMensagem, "ABERTO", false, DataHoraMensagem, ID_WPP);
                                                 captMensagemInserida = true;
-                                                mensagem = funcao + mensagemInicial;
+                                                mensagem = saudacao + mensagemInicial;
                                             }
                                             else
                                             {
                                                 Funcoes.InsereMensagemRecebida(cliNumero, "", cliMensagem, "ABERTO", false, DataHoraMensagem, ID_WPP);
                                                 captMensagemInserida = true;
-                                                mensagem = funcao + " " + dt.Rows[0][1].ToString() + mensagemInicial;
+                                                mensagem = saudacao + " " + dt.Rows[0][1].ToString() + mensagemInicial;
                                                 mensagem = mensagem.Replace(" CLIENTE - " + Funcoes.GetNumeric(cliNumero), "");
                                             }
                                             MandarMensagem(mensagem, null);
@@ -944,26 +944,26 @@ namespace BotWhatsApp
                 string idAnterior = "";
                 var blocos = driver1.FindElements(By.CssSelector("div." + CN_blocomensagens));
 
-                int mneg = 0;
-                int zoka = blocos.Count;
+                int primeiroBloco = 0;
+                int qtdBlocos = blocos.Count;
 
-                if (zoka > 19)
+                if (qtdBlocos > 19)
                 {
-                    mneg = zoka - 19;
+                    primeiroBloco = qtdBlocos - 19;
                 }
-                if (zoka > 1)
+                if (qtdBlocos > 1)
                 {
-                    mneg = mneg + 2;
+                    primeiroBloco = primeiroBloco + 2;
 
                     try
                     {
-                        idAnterior = blocos[mneg - 1].GetAttribute("data-id").ToUpper();
+                        idAnterior = blocos[primeiroBloco - 1].GetAttribute("data-id").ToUpper();
                     }
                     catch 
                     {
                         try
                         {
-                            IWebElement atual = blocos[mneg].FindElement(By.ClassName("copyable-text"));
+                            IWebElement atual = blocos[primeiroBloco].FindElement(By.ClassName("copyable-text"));
                             string dataHoraBloco = Funcoes.ConverteDtMensagem(atual.GetAttribute("data-pre-plain-text"), true).Replace("/",".").Replace("'", "''"); 
                             string query = "select m.ID_WPP from wpp_mensagens m where m.datahora < '"+ dataHoraBloco + "' and m.datahora = (select max(datahora) from wpp_mensagens where datahora < '" + dataHoraBloco + "')";
                             DataTable dtUltimo = Funcoes.ExecSQL(query);
@@ -977,7 +977,7 @@ namespace BotWhatsApp
                         { }
                     }
                 }
-                for (int bl = mneg; bl < zoka; bl++)
+                for (int bl = primeiroBloco; bl < qtdBlocos; bl++)
                 {
                     try
                     {
