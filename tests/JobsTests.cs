@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading;
 using Xunit;
 
-// One test a job of JOBS.md, end to end through the real bot
+// One test a job, end to end through the real bot
 [Collection("bot")]
 public class JobsTests
 {
@@ -37,7 +37,7 @@ public class JobsTests
     }
 
     [Fact]
-    public void J01_IniciaAtualizaEFicaNoAr()
+    public void IniciaAtualizaEFicaNoAr()
     {
         Assert.False(bot.TrabalhouAntesDeVincular);
         Assert.True(File.Exists(bot.Pasta + "/BCN.ini"));
@@ -60,7 +60,7 @@ public class JobsTests
     }
 
     [Fact]
-    public void J02_Saudacao()
+    public void SaudacaoPeloNome()
     {
         Banco.Cliente("(11)98888-0002", "JOSE");
         string r = bot.Dizer("5511988880002", "bom dia");
@@ -69,7 +69,7 @@ public class JobsTests
     }
 
     [Fact]
-    public void J03_ClienteNovo()
+    public void ClienteNovo()
     {
         Assert.Matches(Saudacao, bot.Dizer("5511988880003", "oi"));
         Assert.Equal("CLIENTE - 11988880003", Banco.Valor("select NOME from CLIENTES where CELULAR = '(11)98888-0003'"));
@@ -82,7 +82,7 @@ public class JobsTests
     }
 
     [Fact]
-    public void J04_PesquisaDeProduto()
+    public void PesquisaDeProduto()
     {
         Assert.Equal(PedirProduto, bot.Dizer("5511988880004", "1"));
         Assert.Equal("Produto não encontrado ou estoque zerado, tente novamente.", bot.Dizer("5511988880004", "acucar"));
@@ -90,7 +90,7 @@ public class JobsTests
     }
 
     [Fact]
-    public void J05_AdicionarAoPedido()
+    public void AdicionarAoPedido()
     {
         string n = "5511988880005";
         Conversa(n, "1", "feijao");
@@ -105,7 +105,7 @@ public class JobsTests
     }
 
     [Fact]
-    public void J06_Quantidade()
+    public void Quantidade()
     {
         string n = "5511988880006";
         Conversa(n, "1", "feijao", "sim");
@@ -117,7 +117,7 @@ public class JobsTests
     }
 
     [Fact]
-    public void J07_MenuDoPedidoAberto()
+    public void MenuDoPedidoAberto()
     {
         string n = "5511988880007";
         Conversa(n, "1", "feijao", "sim", "sim");
@@ -129,7 +129,7 @@ public class JobsTests
     }
 
     [Fact]
-    public void J08_FinalizarPedido()
+    public void FinalizarPedido()
     {
         string n = "5511988880008";
         Conversa(n, "1", "feijao", "sim", "2");
@@ -151,7 +151,7 @@ public class JobsTests
     }
 
     [Fact]
-    public void J09_SaldoDeCredito()
+    public void SaldoDeCredito()
     {
         Banco.Cliente("(11)98888-0009", "ANA", 500);
         Banco.Venda(901, "(11)98888-0009", "2026-12-01 10:00", "CRÉDITO", "N", (3, 10, 10.00m));
@@ -159,7 +159,7 @@ public class JobsTests
     }
 
     [Fact]
-    public void J10_UltimasComprasERepetir()
+    public void UltimasComprasERepetir()
     {
         Assert.Equal("Não há vendas.", bot.Dizer("5511988880010", "3"));
         Banco.Cliente("(11)98888-0011", "BIA");
@@ -173,7 +173,7 @@ public class JobsTests
     }
 
     [Fact]
-    public void J11_StatusDoUltimoPedido()
+    public void StatusDoUltimoPedido()
     {
         Assert.Equal("Você ainda não tem pedidos.", bot.Dizer("5511988880012", "4"));
         Banco.Valor("insert into PEDIDOS (CLIENTE, DATAHORA, STATUS) values ((select CODIGO from CLIENTES where CELULAR = '(11)98888-0012'), '2026-12-10 15:30', 'ENTREGUE')");
@@ -181,7 +181,7 @@ public class JobsTests
     }
 
     [Fact]
-    public void J12_Promocoes()
+    public void Promocoes()
     {
         string n = "5511988880013";
         Assert.Equal(PedirProduto, bot.Dizer(n, "5"));
@@ -191,7 +191,7 @@ public class JobsTests
     }
 
     [Fact]
-    public void J13_FalarComAtendente()
+    public void FalarComAtendente()
     {
         string n = "5511988880014", cel = Cel(n);
         Assert.Equal("Um atendente lhe atenderá assim que possível, em que podemos ajudar?", bot.Dizer(n, "9"));
@@ -205,7 +205,7 @@ public class JobsTests
     }
 
     [Fact]
-    public void J14_Cancelar()
+    public void Cancelar()
     {
         string n = "5511988880015", cel = Cel(n);
         Conversa(n, "1", "feijao", "sim");
@@ -215,7 +215,7 @@ public class JobsTests
     }
 
     [Fact]
-    public void J15_MensagensDaEquipe()
+    public void MensagensDaEquipe()
     {
         string n = "5511988880016", cel = Cel(n), anexo = bot.Pasta + "/catalogo.png";
         File.WriteAllBytes(anexo, Png(30));
@@ -232,7 +232,7 @@ public class JobsTests
     }
 
     [Fact]
-    public void J16_ImagemDoCliente()
+    public void ImagemDoCliente()
     {
         string n = "5511988880017";
         Bot.Post("imagem?de=" + n, Png(20));
@@ -251,7 +251,7 @@ public class JobsTests
     }
 
     [Fact]
-    public void J17_RegistroDaConversa()
+    public void RegistroDaConversa()
     {
         string n = "5511988880018", cel = Cel(n);
         string resposta = bot.Dizer(n, "ola");
