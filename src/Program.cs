@@ -212,7 +212,7 @@ namespace BotWhatsApp
             {
                 try
                 {                    
-                    IWebElement elemqrc1 = driver1.FindElement(By.ClassName(CN_qrcode));
+                    driver1.FindElement(By.ClassName(CN_qrcode));
                 }
                 catch 
                 { 
@@ -750,13 +750,12 @@ namespace BotWhatsApp
             void AguardarElemento(string classe)
             {
                 bool detEsperarQuadro = false;
-                IWebElement elemCatx;
                 while (!detEsperarQuadro)
                 {
                     Thread.Sleep(1000);
                     try
                     {
-                        elemCatx = driver1.FindElement(By.ClassName(classe));
+                        driver1.FindElement(By.ClassName(classe));
                         detEsperarQuadro = true;
                     }
                     catch
